@@ -1,0 +1,7 @@
+namespace MiteZo.Model;
+
+public enum MediaListType
+{
+    None,
+    Playlist
+}

@@ -1,0 +1,7 @@
+namespace MiteZo.Model;
+
+public enum MediaPlayerType
+{
+    VLC,
+    WindowsImage
+}

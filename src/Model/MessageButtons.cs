@@ -1,0 +1,9 @@
+namespace MiteZo.Model;
+
+public enum MessageButtons
+{
+    Ok,
+    OkCancel,
+    YesNo,
+    YesNoCancel
+}

@@ -1,0 +1,10 @@
+namespace MiteZo.Model;
+
+public enum MessageIcon
+{
+    None,
+    Information,
+    Question,
+    Warning,
+    Error
+}

@@ -1,0 +1,10 @@
+namespace MiteZo.Model;
+
+public enum MessageResult
+{
+    None,
+    OK,
+    Cancel,
+    Yes,
+    No
+}

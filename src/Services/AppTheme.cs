@@ -1,0 +1,8 @@
+namespace MiteZo.Services;
+
+public enum AppTheme
+{
+    Dark,
+    Light,
+    System
+}

@@ -1,0 +1,7 @@
+namespace MiteZo.Services;
+
+public enum DisplayType
+{
+    Single,
+    Multi
+}

@@ -1,0 +1,7 @@
+namespace MiteZo.Services;
+
+public interface IClipboardService
+{
+    IReadOnlyList<string>? GetFileDropList();
+    byte[]? GetImageAsPng();
+}

@@ -1,0 +1,6 @@
+namespace MiteZo.Services;
+
+public interface IExternalLinkService
+{
+    bool TryOpenUrl(string url);
+}

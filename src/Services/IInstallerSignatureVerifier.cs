@@ -1,0 +1,8 @@
+using MiteZo.Model;
+
+namespace MiteZo.Services;
+
+public interface IInstallerSignatureVerifier
+{
+    ResultWrapper<bool> Verify(string filePath);
+}

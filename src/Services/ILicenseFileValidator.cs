@@ -1,0 +1,6 @@
+namespace MiteZo.Services;
+
+public interface ILicenseFileValidator
+{
+    LicenseFileResult Read(string fileText);
+}

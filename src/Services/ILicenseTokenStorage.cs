@@ -1,0 +1,9 @@
+using MiteZo.Model;
+
+namespace MiteZo.Services;
+
+public interface ILicenseTokenStorage
+{
+    Task<SignedLicenseToken?> LoadAsync();
+    Task DeleteAsync();
+}

@@ -1,0 +1,8 @@
+using MiteZo.Model;
+
+namespace MiteZo.Services;
+
+public interface ILicenseTokenValidator
+{
+    bool Verify(SignedLicenseToken token, string thisMachineId);
+}

@@ -1,0 +1,7 @@
+namespace MiteZo.Services;
+
+public enum MediaOverlayType
+{
+    Audio,
+    Video
+}
