@@ -139,10 +139,10 @@ namespace MiteZo.ViewModels
             }
 
             var result = await _licenseService.OpenLicenseFileAsync(path);
-            // The first attempt runs without confirmMove. ConfirmMoveAsync gets that result plus a
-            // retry that repeats the open with confirmMove: true.
+            // The first attempt runs without moveToThisComputer. ConfirmMoveAsync gets that result plus a
+            // retry that repeats the open with moveToThisComputer: true.
             result = await LicenseWindowVM.ConfirmMoveAsync(_messageBoxService, result,
-                () => _licenseService.OpenLicenseFileAsync(path, confirmMove: true));
+                () => _licenseService.OpenLicenseFileAsync(path, moveToThisComputer: true));
             // Runs before any message or early return, so the status and notice bar update even
             // when the move was cancelled.
             Refresh();
