@@ -1,0 +1,6 @@
+namespace MiteZo.Services;
+
+public interface IThemeService
+{
+    void SetTheme(AppTheme theme);
+}
