@@ -467,6 +467,56 @@ public partial class MainWindowVM : ObservableObject, IDisposable
         }
     }
 
+    private AsyncResultCommand<bool>? _closeCommand;
+
+    /// <summary>
+    /// Run by the main window's Closing handler. The result says whether the window may close.
+    /// </summary>
+    public AsyncResultCommand<bool> CloseCommand => _closeCommand ??= new AsyncResultCommand<bool>(CloseAsync);
+
+    private async Task<bool> CloseAsync()
+    {
+        // The window can be kept open only until this first really awaits, so the unsaved-changes
+        // answer comes first. A save still writing keeps the window open for now and closes it
+        // again once the save has gone through.
+        Task<bool> canProceed = Files.CanProceedWithUnsavedChanges();
+        if (!canProceed.IsCompleted)
+        {
+            _ = CloseWhenSavedAsync(canProceed);
+            return false;
+        }
+        if (!await canProceed)
+        {
+            return false;
+        }
+
+        // As for the presentation window, only normal (not maximised or minimised) bounds are kept.
+        if (Application.Current?.MainWindow is Window window && window.WindowState == WindowState.Normal)
+        {
+            StoreControlWindowBounds(window.Left, window.Top, window.Width, window.Height);
+        }
+
+        try
+        {
+            await ShutdownTasks();
+        }
+        catch (Exception ex)
+        {
+            // The program still ends; the window shuts it down once this returns.
+            _logger.LogError(ex, "The shutdown tasks failed.");
+        }
+        return true;
+    }
+
+    private static async Task CloseWhenSavedAsync(Task<bool> canProceed)
+    {
+        // A saved playlist is no longer dirty, so the second close passes the prompt at once.
+        if (await canProceed)
+        {
+            Application.Current?.MainWindow?.Close();
+        }
+    }
+
     public async Task ShutdownTasks()
     {
         // Settings are saved before playback is stopped, so a slow or failing stop cannot lose
