@@ -1,0 +1,6 @@
+namespace MiteZo.Services;
+
+public interface IPlaylistAddWorkflowService
+{
+    Task<PlaylistAddWorkflowResult> AddFilesAsync(PlaylistAddWorkflowRequest request);
+}

@@ -1,0 +1,6 @@
+namespace MiteZo.Services;
+
+public interface IPlaylistOpenWorkflowService
+{
+    Task<PlaylistOpenWorkflowResult> OpenPlaylistAsync(PlaylistOpenWorkflowRequest request);
+}

@@ -1,0 +1,15 @@
+using System.ComponentModel;
+using MiteZo.Model;
+
+namespace MiteZo.Services;
+
+public interface IPlaylistOptionsService : INotifyPropertyChanged
+{
+    bool Loop { get; set; }
+    bool AutoPlay { get; set; }
+    bool Shuffle { get; set; }
+    bool AutoQueue { get; set; }
+    bool ShouldShowSlideDurationControl { get; }
+
+    void RefreshSlideDurationVisibility(MediaList playlist);
+}

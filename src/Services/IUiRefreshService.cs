@@ -1,0 +1,10 @@
+namespace MiteZo.Services;
+
+public interface IUiRefreshService
+{
+    event EventHandler<PlaybackTickEventArgs>? PlaybackTick;
+    event EventHandler? UpdateCheckTick;
+
+    void Start();
+    void Stop();
+}
