@@ -64,7 +64,7 @@ namespace MiteZo.Services
                     false,
                     result.IsCancelled,
                     false,
-                    null,
+                    targetList,
                     result.Warnings,
                     result.ErrorMessage);
             }
@@ -74,7 +74,8 @@ namespace MiteZo.Services
                 false,
                 openOptions.LimitReached,
                 appendToExistingPlaylist ? targetList : result.Data ?? targetList,
-                result.Warnings);
+                result.Warnings,
+                null);
         }
 
         private void RemoveAddedItems(MediaList list, HashSet<MediaFile> itemsBefore)

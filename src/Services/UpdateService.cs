@@ -129,7 +129,7 @@ public class UpdateService : BaseService<UpdateService>, IUpdateService
                 {
                     throw new Exception("Failed checking for updates. Internet down?");
                 }
-            });
+            }, "Failed to check for updates");
         }
         else
         {

@@ -309,7 +309,7 @@ public partial class PlaylistFilesVM : ObservableObject, IDisposable
                     "playlist",
                     LoadingToken,
                     progressHandler,
-                    ReplaceCurrentPlaylist: true,
+                    AppendToExistingPlaylist: true,
                     Playlist.CurrentList,
                     InsertIndex: insertIndex < 0 ? null : insertIndex));
 
@@ -412,7 +412,7 @@ public partial class PlaylistFilesVM : ObservableObject, IDisposable
         // Stop first, or playback of the outgoing playlist keeps reading the files
         // the clear below releases. Only once a file was actually chosen: a
         // dismissed dialog must not tear down a playlist the admin is still using.
-        _playbackOrchestrator.DoStopTasks(mainStop: false);
+        _playbackOrchestrator.DoStopTasks(suppressBackgroundRestore: false);
 
         Playlist.ChangePlaylist("clearing the playlist", () =>
         {
@@ -490,8 +490,8 @@ public partial class PlaylistFilesVM : ObservableObject, IDisposable
                         "playlist",
                         LoadingToken,
                         progressHandler,
-                        ReplaceCurrentPlaylist: false,
-                        Playlist: replacementList));
+                        AppendToExistingPlaylist: false,
+                        TargetPlaylist: replacementList));
                 }
                 catch
                 {
@@ -625,7 +625,7 @@ public partial class PlaylistFilesVM : ObservableObject, IDisposable
         {
             // Stop only with a new list to write — declining the prompt above must
             // not kill playback.
-            _playbackOrchestrator.DoStopTasks(mainStop: false);
+            _playbackOrchestrator.DoStopTasks(suppressBackgroundRestore: false);
 
             Playlist.ChangePlaylist("creating a new playlist", () =>
             {

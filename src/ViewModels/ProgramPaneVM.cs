@@ -767,10 +767,10 @@ namespace MiteZo.ViewModels
                 case nameof(IPlaylistOptionsService.ShouldShowSlideDurationControl):
                     SlidePreview.RefreshSpinnerVisibility();
                     break;
-                case nameof(IPlaylistOptionsService.Volume):
+                case nameof(IMediaPlayerService.Volume):
                     VolumePositionSliderValue = _mediaPlayerService.Volume;
                     break;
-                case nameof(IPlaylistOptionsService.IsMuted):
+                case nameof(IMediaPlayerService.IsMuted):
                     IsMute = _mediaPlayerService.IsMuted;
                     break;
             }
