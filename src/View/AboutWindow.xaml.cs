@@ -28,7 +28,7 @@ public partial class AboutWindow : Window
 
     private void AcknowledgementsButton_Click(object sender, RoutedEventArgs e)
     {
-        var viewer = new TextViewerWindow(this, "Acknowledgements", AcknowledgementsProvider.Load(), exportable: true);
+        var viewer = new TextViewerWindow(this, "Acknowledgements", AcknowledgementsProvider.Load(), fixedWidthFont: true);
         viewer.ShowDialog();
     }
 
