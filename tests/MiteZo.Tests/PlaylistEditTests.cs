@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using MiteZo.Model;
 using MiteZo.Services;
+using Xunit;
 
 namespace MiteZo.Tests;
 

@@ -1,7 +1,9 @@
+using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using MiteZo.Model;
 using MiteZo.Services;
+using Xunit;
 
 namespace MiteZo.Tests;
 
@@ -26,6 +28,13 @@ public sealed class PlaylistFileTests : IDisposable
     // MediaFileService is reached only once a file is loaded, which happens on the WPF dispatcher.
     private MediaListService Service(string savePath = "") =>
         new(null!, _io, new SaveDialog(savePath), NullLogger<MediaListService>.Instance);
+
+    // OpenMediaList uses the WPF dispatcher and does not run here, so the version dispatch it
+    // hands older files to is called directly.
+    private Task<ResultWrapper<MediaListFile>> Migrate(string path, string version) =>
+        (Task<ResultWrapper<MediaListFile>>)typeof(MediaListService)
+            .GetMethod("MigrateToCurrentVersionAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(Service(), [path, version])!;
 
     private string Write(string name, string json)
     {
@@ -75,7 +84,7 @@ public sealed class PlaylistFileTests : IDisposable
              "TransitionType":"Fade","Loop":true,"Shuffle":false,"AutoPlay":false,"AutoQueue":true,
              "MediaFilenameList":["/m/b.mp4","/m/a.png"]}
             """);
-        var current = (await _io.StreamReadAsync<MediaListFileV100>(path)).Data!.ToCurrentVersion();
+        var current = (await Migrate(path, "1.0.0")).Data!;
         Assert.Equal("1.0.1", current.MediaListFileVersionNumber);
         Assert.Equal(7.0, current.SlideDuration);
         Assert.Equal(MediaListFile.TransitionName.Fade, current.TransitionType);
@@ -96,8 +105,8 @@ public sealed class PlaylistFileTests : IDisposable
     public async Task UnknownVersionIsRefused()
     {
         string path = Write("new.playlist", """{"MediaListFileVersionNumber":"9.9.9"}""");
-        var result = await Service().OpenMediaList(path, new MediaList(), "", "", "", default, new Progress<ConversionProgress>(), null);
+        var result = await Migrate(path, "9.9.9");
         Assert.False(result.Success);
-        Assert.Equal("Playlist version \"9.9.9\" could not be migrated and is incompatible with this version of the software.", result.ErrorMessage);
+        Assert.Equal("No migration path exists for playlist version \"9.9.9\".", result.ErrorMessage);
     }
 }

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using MiteZo.Model;
 using MiteZo.Services;
 using static MiteZo.Services.PlaylistNavigationDirection;
+using Xunit;
 
 namespace MiteZo.Tests;
 

@@ -1,3 +1,5 @@
+using Xunit;
+
 namespace MiteZo.Tests;
 
 // A named Mutex is re-entrant for the thread that owns it, so each guard is acquired and
@@ -23,8 +25,8 @@ public class SingleInstanceGuardTests
     public void SecondGuardCannotAcquireUntilTheFirstIsDisposed()
     {
         bool first = false, whileHeld = true, afterDispose = false;
-        // The first guard's thread stays alive after Dispose, so a mutex left unreleased would
-        // still be held rather than abandoned.
+        // The first guard's thread stays alive after Dispose, so the last acquire follows the
+        // Dispose and not the end of the owning thread.
         using var sync = new Barrier(2);
         var owner = new Thread(() =>
         {
