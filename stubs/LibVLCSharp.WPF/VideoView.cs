@@ -96,6 +96,7 @@ public class VideoView : HwndHost
             AllowsTransparency = true,
             Background = Brushes.Transparent,
             ShowInTaskbar = false,
+            ShowActivated = false,
             ResizeMode = ResizeMode.NoResize,
             Owner = _owner,
             Content = _content
