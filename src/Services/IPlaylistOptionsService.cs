@@ -11,5 +11,7 @@ public interface IPlaylistOptionsService : INotifyPropertyChanged
     bool AutoQueue { get; set; }
     bool ShouldShowSlideDurationControl { get; }
 
+    void SyncFromPlaylist(MediaList playlist);
+    void SyncToPlaylist(MediaList playlist);
     void RefreshSlideDurationVisibility(MediaList playlist);
 }

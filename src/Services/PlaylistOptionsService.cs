@@ -140,6 +140,9 @@ namespace MiteZo.Services
                 _suppressToggleSync = false;
             }
 
+            // The loaded AutoPlay bypassed its setter, so the control is brought in line here.
+            UpdateSlideDurationControl();
+
             // Raised after the flag is cleared, so a handler that writes a toggle gets the normal
             // interlocks.
             OnPropertyChanged(nameof(Loop));

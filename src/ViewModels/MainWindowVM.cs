@@ -570,11 +570,9 @@ public partial class MainWindowVM : ObservableObject, IDisposable
         // Wrapped in SuppressDirtyTracking so loading a playlist doesn't leave it dirty.
         using (_playlistSessionService.SuppressDirtyTracking())
         {
-            // These setters would otherwise mark the freshly opened playlist dirty.
-            Program.Loop = Playlist.CurrentList.MediaListFileAttributes.Loop;
-            Program.Shuffle = Playlist.CurrentList.MediaListFileAttributes.Shuffle;
-            Program.AutoPlay = Playlist.CurrentList.MediaListFileAttributes.AutoPlay;
-            Program.AutoQueue = Playlist.CurrentList.MediaListFileAttributes.AutoQueue;
+            // The options service takes the saved combination as is and raises the changes that
+            // Program mirrors.
+            _playlistOptionsService.SyncFromPlaylist(Playlist.CurrentList);
 
             SlidePreview.ShowSavedSlideDuration(Playlist.CurrentList.MediaListFileAttributes.SlideDuration);
         }
@@ -585,6 +583,8 @@ public partial class MainWindowVM : ObservableObject, IDisposable
         // A new playlist starts from the user-level default duration, not the last playlist's
         // saved one.
         SlidePreview.ApplyDefaultSlideDuration(_settingsService.USettings.SlideDurationSeconds);
+        // The cleared list takes the options in force, so saving it keeps what the toggles show.
+        _playlistOptionsService.SyncToPlaylist(Playlist.CurrentList);
         SlidePreview.SlideNotes = string.Empty;
     }
 
