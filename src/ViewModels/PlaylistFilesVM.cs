@@ -396,7 +396,7 @@ public partial class PlaylistFilesVM : ObservableObject, IDisposable
         if (_blockedByLive("Open Playlist")) return;
         if (!await _playlistSessionService.CanProceedWithUnsavedChangesAsync(Playlist.CurrentList)) return;
 
-        var openResult = await _dialogService.OpenSingleFileDialog("Add Media Files", OpenMediaListFilter, "playlist");
+        var openResult = await _dialogService.OpenSingleFileDialog(OpenPlaylistTitle, OpenMediaListFilter, "playlist");
         if (!openResult.Success)
         {
             if (!openResult.IsCancelled)
