@@ -2,6 +2,7 @@ using System.Text;
 using MiteZo.Model;
 using MiteZo.Services;
 using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
 using SkiaSharp;
 
 namespace MiteZo.Tests;

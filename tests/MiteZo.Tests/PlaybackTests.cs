@@ -4,6 +4,7 @@ using LibVLCSharp.Shared;
 using MiteZo.Model;
 using MiteZo.Services;
 using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
 
 namespace MiteZo.Tests;
 
@@ -43,13 +44,16 @@ public class PlaybackTests
             Assert.Equal(0.5f, player.MediaPlayer.Position, 0.01f);
             Assert.Equal(0.5f, player.MiniPlayer.Position, 0.01f);
 
+            // The volume is held to the slider's maximum, 125.
             player.SetVolume(40);
             await Until(() => player.MediaPlayer.Volume == 40);
             player.SetVolume(500);
-            Assert.Equal(125, player.Volume);
+            await Until(() => player.Volume == 125 && player.MediaPlayer.Volume == 125);
 
             Assert.True(await player.StopAsync());
             Assert.Equal(VLCState.Stopped, player.MediaPlayerState);
+            // The players are disposed only after the mini player's own stop has run.
+            await Until(() => player.MiniPlayer.State == VLCState.Stopped);
         }
         finally
         {
