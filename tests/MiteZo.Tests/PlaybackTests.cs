@@ -9,8 +9,8 @@ using Xunit;
 namespace MiteZo.Tests;
 
 /// <summary>
-/// MediaPlayerService on the engine the program's own LibVlcLoader creates (Debian's libvlc). There is
-/// no window and no sound card: VLC's ALSA output writes to its null device and the video has no output.
+/// MediaPlayerService on the engine the program's own LibVlcLoader creates (Debian's libvlc). With no
+/// window and no sound card, VLC finds no video or audio output and plays on without them.
 /// </summary>
 public class PlaybackTests
 {
