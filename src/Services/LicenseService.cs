@@ -286,14 +286,14 @@ public class LicenseService : ILicenseService
 
     /// <summary>Validates <paramref name="licenseKey"/> with the server and, on success, saves the
     /// license file. The key itself is never stored locally - it lives inside the signed file.</summary>
-    public Task<ResultWrapper<bool>> ActivateLicenseAsync(string licenseKey) => ActivateLicenseAsync(licenseKey, moveToThisComputer: false);
+    public Task<ResultWrapper<bool>> ActivateLicenseAsync(string licenseKey) => ActivateLicenseAsync(licenseKey, move: false);
 
     /// <summary>
-    /// Activates a key that may already be in use on another computer. <paramref name="moveToThisComputer"/> is
+    /// Activates a key that may already be in use on another computer. <paramref name="move"/> is
     /// sent with the request - the server re-points the key at this computer, and the other
     /// returns to the free version.
     /// </summary>
-    public async Task<ResultWrapper<bool>> ActivateLicenseAsync(string licenseKey, bool moveToThisComputer)
+    public async Task<ResultWrapper<bool>> ActivateLicenseAsync(string licenseKey, bool move)
     {
         if (string.IsNullOrWhiteSpace(licenseKey))
             return ResultWrapper<bool>.Fail("Please enter a license key.");
@@ -304,7 +304,7 @@ public class LicenseService : ILicenseService
         // Cleared before the request so the list only ever describes the latest in-use reply.
         InUseMachines = Array.Empty<LicenseMachineInfo>();
 
-        var outcome = await RequestLicenseFileAsync(key, moveToThisComputer);
+        var outcome = await RequestLicenseFileAsync(key, move);
         // Nothing local changes on failure. The saved file, the state and any earlier licence stay
         // as they were.
         if (!outcome.Success) return outcome.Result;
@@ -338,7 +338,7 @@ public class LicenseService : ILicenseService
 
         SetLicense(outcome.File);
         ShouldShowInvalidStartupNotice = false;
-        _logger.LogInformation(moveToThisComputer
+        _logger.LogInformation(move
             ? "License moved to this computer and activated; license file saved."
             : "License activated; license file saved.");
         return ResultWrapper<bool>.Ok(true);
@@ -677,11 +677,11 @@ public class LicenseService : ILicenseService
     /// Reads a license file chosen by the operator and - when it checks out - makes it this
     /// computer's licence.
     /// </summary>
-    public Task<ResultWrapper<bool>> OpenLicenseFileAsync(string filePath) => OpenLicenseFileAsync(filePath, moveToThisComputer: false);
+    public Task<ResultWrapper<bool>> OpenLicenseFileAsync(string filePath) => OpenLicenseFileAsync(filePath, move: false);
 
     /// <summary>Opens a license file, optionally asking the server to move the key off the computer
     /// it is currently in use on.</summary>
-    public async Task<ResultWrapper<bool>> OpenLicenseFileAsync(string filePath, bool moveToThisComputer)
+    public async Task<ResultWrapper<bool>> OpenLicenseFileAsync(string filePath, bool move)
     {
         // Captured before the new file replaces it, so the licence it displaces can be released
         // below.
@@ -720,7 +720,7 @@ public class LicenseService : ILicenseService
 
         // The check-in runs before the file is saved, so a revoked or in-use answer leaves nothing
         // on disk.
-        var rejection = await FirstUseCheckinAsync(result.File!, moveToThisComputer, locallyRevoked);
+        var rejection = await FirstUseCheckinAsync(result.File!, move, locallyRevoked);
         if (rejection is not null) return rejection;
 
         await _store.SaveLicenseAsync(result.File!);
@@ -739,7 +739,7 @@ public class LicenseService : ILicenseService
 
         SetLicense(result.File);
         ShouldShowInvalidStartupNotice = false;
-        _logger.LogInformation(moveToThisComputer
+        _logger.LogInformation(move
             ? "License file opened and the license moved to this computer."
             : "License file opened and in use on this computer.");
 
