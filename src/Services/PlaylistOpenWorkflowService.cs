@@ -64,7 +64,7 @@ namespace MiteZo.Services
                     false,
                     result.IsCancelled,
                     false,
-                    targetList,
+                    null,
                     result.Warnings,
                     result.ErrorMessage);
             }
