@@ -55,7 +55,7 @@ public class PdfSlidesTests : IDisposable
         Assert.Null(result.ErrorMessage);
         Assert.Equal(new[] { "Deck_page_1.jpg", "Deck_page_2.jpg" }, result.Data!.Select(Path.GetFileName));
         // 96 dpi: 72 points are 96 pixels.
-        Assert.Equal((96, 48), Size(result.Data[0]));
+        Assert.Equal((96, 48), Size(result.Data![0]));
         Assert.Equal((48, 96), Size(result.Data[1]));
         Assert.Equal(new[] { (1, 2), (2, 2) }, pages);
 

@@ -85,7 +85,7 @@ public class PlaylistNavigationTests
     }
 
     [Fact]
-    public void SelectedSlideIsTakenByTheNextStepInEitherDirection()
+    public void SelectedSlideIsTakenByTheNextStep()
     {
         _nav.SelectSlide(_files[1].AssociatedSlides[0]);
         Assert.Equal("b0 a1", Run(() => _nav.Step(Reverse), 2));
