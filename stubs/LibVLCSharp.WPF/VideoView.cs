@@ -75,7 +75,10 @@ public class VideoView : HwndHost
 
     protected override void DestroyWindowCore(HandleRef hwnd)
     {
-        if (MediaPlayer != null)
+        // WPF keeps the native window of a closed view and destroys it when the dispatcher shuts
+        // down, after App.OnExit has disposed the players; a disposed player has no native
+        // instance left to clear.
+        if (MediaPlayer != null && MediaPlayer.NativeReference != IntPtr.Zero)
         {
             MediaPlayer.Hwnd = IntPtr.Zero;
         }
