@@ -22,6 +22,8 @@ public partial class App : Application
         base.OnStartup(e);
 
         var appSettings = new AppSettings();
+        // Views read the volume maximum and the free limits from this one instance.
+        Resources["AppSettings"] = appSettings;
         // One file a day in the logs folder; FeedbackService zips the *.log files found there.
         Log.Logger = new LoggerConfiguration()
             .WriteTo.File(Path.Combine(appSettings.MiteZoLogsPath, "MiteZo-.log"), rollingInterval: RollingInterval.Day)
