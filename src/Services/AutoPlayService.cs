@@ -116,14 +116,14 @@ public class AutoPlayService : BaseService<AutoPlayService>, IAutoPlayService
             {
                 lock (_lock)
                 {
-                    // Only clear _cts if it is still the same instance we spun up;
+                    // Only clear _cts and the flag if it is still the same instance we spun up;
                     // a newer StartAutoPlayAsync may already have replaced it.
                     if (ReferenceEquals(_cts, newCts))
                     {
                         _cts = null;
+                        SetIsAutoPlaying(false);
                     }
                 }
-                SetIsAutoPlaying(false);
             }
         }, token);
 

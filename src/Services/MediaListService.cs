@@ -243,7 +243,7 @@ namespace MiteZo.Services
                 }
 
                 var writeResult = await _systemIOService.StreamWriteAsync(mediaList.MediaListFileAttributes, mediaList.MediaListFileAttributes.MediaListFilePath, default);
-                return writeResult.Success;
+                return writeResult;
             }, string.Empty);
         }
 

@@ -77,6 +77,17 @@ public sealed class PlaylistFileTests : IDisposable
     }
 
     [Fact]
+    public async Task SaveIntoAMissingFolderFailsWithItsMessage()
+    {
+        var list = new MediaList();
+        list.MediaFileList.Add(new MediaFile { FilePath = "/m/a.png" });
+        list.MediaListFileAttributes.MediaListFilePath = Path.Combine(_dir, "missing", "show.playlist");
+        var result = await Service().SaveMediaList(list);
+        Assert.False(result.Success);
+        Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
+    }
+
+    [Fact]
     public async Task Version100FileBecomesCurrentWithFilesFlagsAndSeconds()
     {
         string path = Write("old.playlist", """

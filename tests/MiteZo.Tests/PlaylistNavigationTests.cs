@@ -113,4 +113,28 @@ public class PlaylistNavigationTests
             seen.Add(Cursor());
         Assert.Equal(new[] { "a0", "a1", "b0", "c0" }, seen.Order());
     }
+
+    // Next or Previous during a slideshow stops the loop and starts a new one at once; the old
+    // loop, held here in its advance, ends after the new one has begun.
+    [Fact]
+    public async Task AutoPlayRestartedAtOnceKeepsRunningWhenTheOldLoopEnds()
+    {
+        _state.CurrentPlaylist.MediaListFileAttributes.SlideDuration = 0.1;
+        using var autoPlay = new AutoPlayService(_settings, _state, NullLogger<AutoPlayService>.Instance);
+        var entered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var gate = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var first = autoPlay.StartAutoPlayAsync(() => { entered.TrySetResult(); return gate.Task; });
+        await entered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        autoPlay.StopAutoPlay();
+        var advances = new SemaphoreSlim(0);
+        var second = autoPlay.StartAutoPlayAsync(() => { advances.Release(); return Task.CompletedTask; });
+        gate.SetResult();
+        await first.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.True(autoPlay.IsAutoPlaying);
+        Assert.True(await advances.WaitAsync(TimeSpan.FromSeconds(10)));
+        autoPlay.StopAutoPlay();
+        await second.WaitAsync(TimeSpan.FromSeconds(10));
+    }
 }
