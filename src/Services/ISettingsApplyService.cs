@@ -10,7 +10,7 @@ public interface ISettingsApplyService
     void ApplyControlDisplay(string displayName);
     void ApplyAudioDevice(AudioDeviceItem device);
     void ApplyBackgroundColour(string colour);
-    (Visibility imageVisibility, Visibility colourVisibility) ApplyBackgroundItem(string item);
+    (Visibility colourVisibility, Visibility imageVisibility) ApplyBackgroundItem(string item);
     void ApplyWindowTheme(string themeName);
     void ApplyPresentationImageWidth(string displayValue);
     void ApplyProgramViewVideo(bool? choice);

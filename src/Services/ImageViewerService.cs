@@ -93,6 +93,8 @@ namespace MiteZo.Services
                     _scaleTransform.ScaleY=1.0;
                     _translateTransform.X=0;
                     _translateTransform.Y=0;
+                    _precalcTransform.X=0;
+                    _precalcTransform.Y=0;
                     RenderTransformOrigin=new Point(0.5, 0.5);
 
                     OnPropertyChanged(nameof(RenderTransform));
@@ -155,6 +157,9 @@ namespace MiteZo.Services
                 _translateTransform.X*=ratio;
                 _translateTransform.Y*=ratio;
             }
+            // The mouse total follows, so the next drag goes on from the offset shown.
+            _precalcTransform.X=_translateTransform.X;
+            _precalcTransform.Y=_translateTransform.Y;
 
             _scaleTransform.ScaleX=newScale;
             _scaleTransform.ScaleY=newScale;
@@ -184,6 +189,8 @@ namespace MiteZo.Services
                     _translateTransform.Y-=PanStep;
                     break;
             }
+            _precalcTransform.X=_translateTransform.X;
+            _precalcTransform.Y=_translateTransform.Y;
 
             OnPropertyChanged(nameof(RenderTransform));
         }
@@ -198,6 +205,7 @@ namespace MiteZo.Services
 
             // This total keeps every mouse delta, even past the limit. An axis whose total is
             // outside ±2000 keeps its last in-range offset until the total comes back inside.
+            // Zooming out, key panning and a new image set the total to the offset they leave.
             _precalcTransform.X+=moveX;
             _precalcTransform.Y+=moveY;
 

@@ -191,6 +191,7 @@ public class MediaPlayerService : ObservableObject, IMediaPlayerService, IDispos
             // if this switch throws.
             _selectedAudioDevice = value;
             var wasPlaying = MediaPlayer.IsPlaying;
+            var position = _mediaPlayer.Position;
 
             if (wasPlaying)
             {
@@ -200,11 +201,11 @@ public class MediaPlayerService : ObservableObject, IMediaPlayerService, IDispos
             ApplySelectedAudioDevice();
 
             // Playback restarts on the thread pool without being awaited, so the returned result
-            // does not reflect whether playback resumed.
+            // does not reflect whether playback resumed. Both players go back to where they were.
             if (wasPlaying)
             {
-                _ = Task.Run(() => _mediaPlayer.Play());
-                _ = Task.Run(() => { _miniPlayer.Play(); EnforceMiniPlayerSilence(); });
+                _ = Task.Run(() => { _mediaPlayer.Play(); _mediaPlayer.Position = position; });
+                _ = Task.Run(() => { _miniPlayer.Play(); _miniPlayer.Position = position; EnforceMiniPlayerSilence(); });
             }
 
             return ResultWrapper<bool>.Ok(true);
@@ -387,9 +388,11 @@ public class MediaPlayerService : ObservableObject, IMediaPlayerService, IDispos
                 _mediaPlayer.EnableKeyInput = false;
 
                 // File URIs use local parsing and other URIs use network parsing. FetchLocal is
-                // added in both cases. The duration is read only after parsing.
+                // added in both cases. A failed parse fails the load; the duration is read only
+                // after parsing.
                 var parseOptions = source.IsFile ? MediaParseOptions.ParseLocal : MediaParseOptions.ParseNetwork;
-                await media.Parse(parseOptions | MediaParseOptions.FetchLocal);
+                if (await media.Parse(parseOptions | MediaParseOptions.FetchLocal) == MediaParsedStatus.Failed)
+                    throw new InvalidOperationException("VLC could not parse the media.");
 
                 MediaDuration = GetMediaDuration();
 

@@ -42,7 +42,7 @@ namespace MiteZo.Services
                 {
                     request.CancellationToken.ThrowIfCancellationRequested();
                     var currentInsertIndex = request.InsertIndex >= 0
-                        ? (int?)(request.InsertIndex + i)
+                        ? (int?)(request.InsertIndex + addedMediaFiles.Count)
                         : null;
 
                     var result = await _mediaListService.AddMediaToMediaList(

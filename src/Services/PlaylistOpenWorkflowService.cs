@@ -64,7 +64,7 @@ namespace MiteZo.Services
                     false,
                     result.IsCancelled,
                     false,
-                    null,
+                    targetList,
                     result.Warnings,
                     result.ErrorMessage);
             }

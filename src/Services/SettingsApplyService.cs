@@ -92,7 +92,7 @@ public sealed class SettingsApplyService : ISettingsApplyService
 		_messenger.Send(new SetPresentationBackground());
 	}
 
-	public (Visibility imageVisibility, Visibility colourVisibility) ApplyBackgroundItem(string item)
+	public (Visibility colourVisibility, Visibility imageVisibility) ApplyBackgroundItem(string item)
 	{
 		_settingsService.USettings.SelectedBackgroundItem = item;
 		_messenger.Send(new SetPresentationBackground());

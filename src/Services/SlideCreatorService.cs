@@ -121,7 +121,10 @@ namespace MiteZo.Services
                 if (!File.Exists(slide.FilePath))
                     throw new FileNotFoundException("Thumbnail source file not found.", slide.FilePath);
 
-                var thumbConvertion = await ConvertImageToBitmap(new Uri(slide.FilePath), THUMBNAIL_IMAGE_WIDTH, ct);
+                // Audio and video get a frame with the duration overlay, as in the presentation image.
+                var thumbConvertion = MediaFileExtensions.Contains(Path.GetExtension(slide.FilePath))
+                    ? await CreateThumbnailWithOverlayAsync(slide.FilePath, THUMBNAIL_IMAGE_WIDTH, ct)
+                    : await ConvertImageToBitmap(new Uri(slide.FilePath), THUMBNAIL_IMAGE_WIDTH, ct);
                 if (!thumbConvertion.Success)
                     throw new Exception(thumbConvertion.ErrorMessage);
 

@@ -843,18 +843,21 @@ namespace MiteZo.Services
         {
             if (window != null)
             {
-                if (window.IsLoaded)
-                    window.Close();
+                // Close raises Closed, whose handler clears the field behind the ref, so the
+                // window is held in a local.
+                T closing = window;
+                if (closing.IsLoaded)
+                    closing.Close();
 
                 // Dispose the DataContext (ViewModel) if it implements IDisposable
-                if (window.DataContext is IDisposable viewModelDisposable)
+                if (closing.DataContext is IDisposable viewModelDisposable)
                 {
                     _logger?.LogInformation($"Disposing ViewModel for {name}");
                     viewModelDisposable.Dispose();
                 }
 
                 // Break the window -> ViewModel reference
-                window.DataContext = null;
+                closing.DataContext = null;
 
                 window = null;
                 _logger?.LogInformation($"WindowService: Disposed {name}");

@@ -101,7 +101,16 @@ namespace MiteZo.ViewModels
 
             _messenger.Register<PresentationToggleRequest>(this, async (r, m) =>
             {
-                await PresentationPressed();
+                // The messenger does not await this async handler, so failures are caught and
+                // logged here.
+                try
+                {
+                    await PresentationPressed();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "Could not toggle the presentation.");
+                }
             });
 
             _messenger.Register<PresentationSizeRequest>(this, (r, m) =>
@@ -142,8 +151,10 @@ namespace MiteZo.ViewModels
             });
 
             // This is not awaited, since a constructor cannot await. SelectedBackgroundItem and
-            // the Live* properties are filled in when the resolve completes.
-            ApplyPresentationBackgroundFromSettingsAsync();
+            // the Live* properties are filled in when the resolve completes; a failure is logged.
+            _ = ApplyPresentationBackgroundFromSettingsAsync().ContinueWith(
+                t => _logger.LogWarning(t.Exception, "Could not apply the presentation background."),
+                TaskContinuationOptions.OnlyOnFaulted);
 
             // The option writes below sit inside this scope, so seeding from user settings happens
             // while dirty tracking is suppressed.

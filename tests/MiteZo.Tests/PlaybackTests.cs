@@ -50,6 +50,13 @@ public class PlaybackTests
             player.SetVolume(500);
             await Until(() => player.Volume == 125 && player.MediaPlayer.Volume == 125);
 
+            // Another audio device while playing: playback goes on from where it was.
+            player.Play();
+            await Until(() => player.MediaPlayerState == VLCState.Playing);
+            Assert.True((await player.SetAudioDevice(player.GetAudioDevices()[0])).Success);
+            await Until(() => player.MediaPlayerState == VLCState.Playing && player.MediaPlayer.Position > 0);
+            Assert.InRange(player.MediaPlayer.Position, 0.45f, 0.65f);
+
             Assert.True(await player.StopAsync());
             Assert.Equal(VLCState.Stopped, player.MediaPlayerState);
             // The players are disposed only after the mini player's own stop has run.

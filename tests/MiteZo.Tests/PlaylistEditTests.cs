@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.Logging.Abstractions;
 using MiteZo.Model;
 using MiteZo.Services;
@@ -5,8 +6,8 @@ using Xunit;
 
 namespace MiteZo.Tests;
 
-// Reordering and deleting a multi-selection through MediaListService. The list holds f0..f5 and
-// Order() reads it back as digits, e.g. "012345".
+// Reordering and deleting a multi-selection through MediaListService, adding and opening through
+// their workflows. The list holds f0..f5 and Order() reads it back as digits, e.g. "012345".
 public class PlaylistEditTests
 {
     // MediaFileService is not reached by moving or deleting.
@@ -47,6 +48,57 @@ public class PlaylistEditTests
     {
         Assert.Equal(head, _service.MoveSelectedPlaylistItemsToIndex(_list, Pick(selected), target));
         Assert.Equal(expected, Order());
+    }
+
+    // Test stand-in for MediaListService, whose adding and opening run on the WPF dispatcher: it
+    // inserts each file at the index it is given, fails a file named "bad" and fails every open.
+    public class InsertingListService : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IMediaListService.OpenMediaList))
+                return Task.FromResult(ResultWrapper<MediaList>.Fail("could not be read"));
+            var (list, path) = ((MediaList)args![0]!, (string)args[1]!);
+            if (path == "bad")
+                return Task.FromResult(ResultWrapper<MediaList>.Fail("unreadable"));
+            list.MediaFileList.Insert((int)args[6]!, new MediaFile { FilePath = path });
+            return Task.FromResult(ResultWrapper<MediaList>.Ok(list));
+        }
+    }
+
+    private readonly IMediaListService _standIn = DispatchProxy.Create<IMediaListService, InsertingListService>();
+    private readonly LicenseService _unlicensed = new(null!, new AppSettings(), null!, null!, null!, null!,
+        NullLogger<LicenseService>.Instance, new HttpClient(), "test-machine");
+
+    // Adding at a position through the add workflow, unlicensed (five files at most): a file that
+    // fails leaves no gap, and the files added are reported.
+    [Fact]
+    public async Task AddedFilesStandTogetherAtTheChosenPosition()
+    {
+        while (_list.MediaFileList.Count > 2)
+            _list.MediaFileList.RemoveAt(2);
+        var workflow = new PlaylistAddWorkflowService(_standIn, _unlicensed, NullLogger<PlaylistAddWorkflowService>.Instance);
+
+        var result = await workflow.AddFilesAsync(new(_list, ["fx", "bad", "fy"], 1, default, null));
+
+        Assert.Equal("0xy1", Order());
+        Assert.Equal("xy", string.Concat(result.AddedMediaFiles.Select(f => f.FilePath[1])));
+        Assert.Equal("bad", Assert.Single(result.FailedFiles).FilePath);
+    }
+
+    // A failed open through the open workflow keeps its message and still carries the playlist
+    // it was opened into.
+    [Fact]
+    public async Task AFailedOpenCarriesItsMessageAndPlaylist()
+    {
+        var workflow = new PlaylistOpenWorkflowService(_standIn, _unlicensed, NullLogger<PlaylistOpenWorkflowService>.Instance);
+
+        var result = await workflow.OpenPlaylistAsync(new("show.playlist", "Open", "", "playlist", default,
+            new Progress<ConversionProgress>(), TargetPlaylist: _list));
+
+        Assert.False(result.Success);
+        Assert.Equal("could not be read", result.ErrorMessage);
+        Assert.Same(_list, result.Playlist);
     }
 
     [Fact]
