@@ -131,9 +131,9 @@ public sealed class SingleInstanceGuard : IDisposable
     private static async Task DispatchFileOpenAsync(IServiceProvider services, string filePath)
     {
         // Awaiting this waits only until the async lambda hands back its task. The listener then
-        // accepts new connections while the open may still be running, and errors thrown after the
-        // lambda's first await do not reach the listener's catch.
-        await Application.Current.Dispatcher.InvokeAsync(async () =>
+        // accepts new connections while the open may still be running; errors thrown after the
+        // lambda's first await do not reach the listener's catch and are logged on the open's task.
+        var open = await Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             // The second exe invocation handed us a file path (e.g. a
             // .playlist that the user double-clicked in Explorer). Bring
@@ -152,6 +152,8 @@ public sealed class SingleInstanceGuard : IDisposable
             var vm = services.GetRequiredService<MainWindowVM>();
             await vm.Files.OpenFileFromArgsAsync(new List<string> { filePath });
         });
+        _ = open.ContinueWith(t => Log.Warning("Opening the forwarded file failed: {Msg}", t.Exception!.GetBaseException().Message),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private static async Task SendFilePathToRunningInstanceAsync(string pipeName, string filePath)

@@ -122,10 +122,11 @@ public class AutoPlayService : BaseService<AutoPlayService>, IAutoPlayService
                     {
                         _cts = null;
                         SetIsAutoPlaying(false);
+                        newCts.Dispose();
                     }
                 }
             }
-        }, token);
+        });
 
         // The returned task completes when auto-play stops, not when it starts.
         await _loopTask.ConfigureAwait(false);

@@ -385,6 +385,8 @@ namespace MiteZo.Services
 
                     if (!pdfStream.Success)
                     {
+                        // A cancelled conversion is kept apart from a failed one.
+                        if (pdfStream.IsCancelled) throw new OperationCanceledException();
                         // Only a file that is in use gets the friendly message. Other failures
                         // pass on the service's own error text.
                         if (pdfStream.IsFileInUse)
@@ -457,6 +459,7 @@ namespace MiteZo.Services
 
                     if (!fileStream.Success)
                     {
+                        if (fileStream.IsCancelled) throw new OperationCanceledException();
                         _logger.LogError("Failed to read PowerPoint notes for {File}: {Error}", _systemIOService.ExtractFilename(pptxPath), fileStream.ErrorMessage);
                         throw new InvalidOperationException("Presenter Notes from " + FileOpenErrors.CouldNotOpenMessage(_systemIOService.ExtractFilename(pptxPath), fileStream.IsFileInUse));
                     }

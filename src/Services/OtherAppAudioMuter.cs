@@ -124,7 +124,10 @@ namespace MiteZo.Services
                 // Each end event restarts the 1.5s delay. A Playing for the next track within that
                 // window cancels it, so other apps are not briefly unmuted between tracks.
                 _releaseTimer?.Dispose();
-                _releaseTimer = new Timer(_ => Release(), null, ReleaseDelay, Timeout.InfiniteTimeSpan);
+                // A callback already queued when a Playing disposed its timer finds another timer,
+                // or none, and does nothing.
+                Timer? timer = null;
+                timer = _releaseTimer = new Timer(_ => { lock (_gate) { if (_releaseTimer == timer) Release(); } }, null, ReleaseDelay, Timeout.InfiniteTimeSpan);
             }
         }
 

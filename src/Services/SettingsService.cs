@@ -239,10 +239,7 @@ public class SettingsService : ObservableObject, ISettingsService, IDisposable
 			{
 				settingsDevice = AudioDevices.FirstOrDefault();
 			}
-			else
-			{
-				_messenger.Send(new SetAudioDeviceMessage(settingsDevice));
-			}
+			_messenger.Send(new SetAudioDeviceMessage(settingsDevice!));
 
             return;
 		}
@@ -427,8 +424,8 @@ public class SettingsService : ObservableObject, ISettingsService, IDisposable
 	{
 		int i = 0;
 
-		// One label window per entry of ScreenArray. The same array is walked again below, so each
-		// index pairs with its own window.
+		// One label window per entry of ScreenArray. The windows' own array is walked below, as a
+		// display change during the delay can replace ScreenArray.
 		ScreenIdentifyWindow[] screen = new ScreenIdentifyWindow[ScreenArray.Length];
 
 		foreach (Screen s in ScreenArray)
@@ -441,11 +438,9 @@ public class SettingsService : ObservableObject, ISettingsService, IDisposable
 
 		//delay & close
 		await Task.Delay(3000);
-		i = 0;
-		foreach (Screen s in ScreenArray)
+		foreach (ScreenIdentifyWindow window in screen)
 		{
-			screen[i].Close();
-			i++;
+			window.Close();
 		}
 	}
 

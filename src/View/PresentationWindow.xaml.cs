@@ -589,6 +589,12 @@ namespace MiteZo.View
             }
         }
 
+        // Another window taking the capture mid-pan ends the pan, as a release does.
+        private void Image_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            _isDragging = false;
+        }
+
         private void Window_KeyDown(object sender, KeyEventArgs e)
         {
             Point cursorPosition = ImageView is not null
