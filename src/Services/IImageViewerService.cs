@@ -8,8 +8,8 @@ namespace MiteZo.Services;
 
 public interface IImageViewerService : INotifyPropertyChanged
 {
-    event EventHandler<BitmapSource>? ImageSourceatServiceChanged;
-    BitmapSource? ImageSourceatService { get; }
+    event EventHandler<BitmapSource>? ImageSourceChanged;
+    BitmapSource? ImageSource { get; }
     Transform RenderTransform { get; }
     Point RenderTransformOrigin { get; }
     void UpdateImage(BitmapSource image);

@@ -12,25 +12,25 @@ namespace MiteZo.Services
     public class ImageViewerService: ObservableObject, IImageViewerService
     {
         private readonly ILogger _logger;
-        private BitmapSource? _imageSourceatService;
-        public event EventHandler<BitmapSource>? ImageSourceatServiceChanged;
+        private BitmapSource? _imageSource;
+        public event EventHandler<BitmapSource>? ImageSourceChanged;
 
         public ImageViewerService(ILogger<ImageViewerService> logger)
         {
             _logger=logger;
         }
 
-        public BitmapSource? ImageSourceatService
+        public BitmapSource? ImageSource
         {
-            get => _imageSourceatService;
+            get => _imageSource;
             private set
             {
                 // The event fires only for a new non-null image. Clearing to null raises
                 // PropertyChanged but not the event.
-                if(SetProperty(ref _imageSourceatService, value)
+                if(SetProperty(ref _imageSource, value)
                     &&value!=null)
                 {
-                    ImageSourceatServiceChanged?.Invoke(
+                    ImageSourceChanged?.Invoke(
                         this, value);
                 }
             }
@@ -80,13 +80,13 @@ namespace MiteZo.Services
             {
                 if(image==null)
                 {
-                    ImageSourceatService=null;
+                    ImageSource=null;
                     return;
                 }
 
                 try
                 {
-                    ImageSourceatService=image;
+                    ImageSource=image;
 
                     _currentScale=1.0;
                     _scaleTransform.ScaleX=1.0;
@@ -102,7 +102,7 @@ namespace MiteZo.Services
                 catch(Exception ex)
                 {
                     _logger.LogError(ex, "Failed to update viewer image.");
-                    ImageSourceatService=null;
+                    ImageSource=null;
                 }
             });
         }

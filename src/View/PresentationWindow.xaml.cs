@@ -323,7 +323,7 @@ namespace MiteZo.View
 
             // Stops the visibility message from calling Focus on a closed window.
             _messenger.UnregisterAll(this);
-            PresentationVM.ImageSourceatService = null;
+            PresentationVM.ImageSource = null;
             PresentationVM.SendImageToViewer(null);
         }
 

@@ -30,12 +30,12 @@ namespace MiteZo.ViewModels
         /// </summary>
         [ObservableProperty]
         private Visibility presentationVideoPlayerVisibility;
-        private BitmapSource? imageSourceatService;
+        private BitmapSource? imageSource;
 
-        public BitmapSource? ImageSourceatService
+        public BitmapSource? ImageSource
         {
-            get => imageSourceatService;
-            set => SetProperty(ref imageSourceatService, value);
+            get => imageSource;
+            set => SetProperty(ref imageSource, value);
         }
 
         /// <summary>
@@ -101,8 +101,8 @@ namespace MiteZo.ViewModels
 
             // Copies whatever image the service already holds; the event below only reports later
             // changes.
-            this.imageSourceatService = _imageViewerService.ImageSourceatService;
-            _imageViewerService.ImageSourceatServiceChanged += OnImageatSourceatService_PropertyChanged;
+            this.imageSource = _imageViewerService.ImageSource;
+            _imageViewerService.ImageSourceChanged += OnImageSourceChanged;
             _imageViewerService.PropertyChanged += OnImageViewerServicePropertyChanged;
 
             _cursorService = cursorAutoHideService;
@@ -165,11 +165,11 @@ namespace MiteZo.ViewModels
         /// Null images from the service are ignored, so this property is only cleared by hiding the
         /// slide viewer.
         /// </summary>
-        private void OnImageatSourceatService_PropertyChanged(object? sender, BitmapSource newimage)
+        private void OnImageSourceChanged(object? sender, BitmapSource newimage)
         {
             if (newimage != null)
             {
-                this.ImageSourceatService = newimage;
+                this.ImageSource = newimage;
             }
         }
 
@@ -198,7 +198,7 @@ namespace MiteZo.ViewModels
                 _imageViewerService.UpdateImage(null);
                 // Must be cleared here as well, because the service-change handler drops null
                 // images and would leave the old picture bound.
-                this.ImageSourceatService = null;
+                this.ImageSource = null;
             }
         } 
 
@@ -283,7 +283,7 @@ namespace MiteZo.ViewModels
             // The cursor service is disposed here, while the media player and image viewer
             // services are only unsubscribed.
             _cursorService.Dispose();
-            _imageViewerService.ImageSourceatServiceChanged -= OnImageatSourceatService_PropertyChanged;
+            _imageViewerService.ImageSourceChanged -= OnImageSourceChanged;
             _imageViewerService.PropertyChanged -= OnImageViewerServicePropertyChanged;
 
             // 2. Unregister from messenger
