@@ -308,7 +308,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
         if (Interlocked.Exchange(ref _endReachedHandlerRunning, 1) == 1) return;
         try
         {
-            // AA1 missing-media recovery, VLC flavour: when the file vanished
+            // Missing-media recovery, VLC flavour: when the file vanished
             // VLC stops with an Error state rather than reaching EndReached.
             // Skip the forward auto-advance; show the specific media dialog.
             string failedFile = _currentMediaFilePath;
@@ -506,7 +506,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     {
         var currentState = _mediaPlayerService.MediaPlayer?.State ?? VLCState.NothingSpecial;
 
-        // Cheap disk check BEFORE the stop/load/play work (AA1): if the
+        // Cheap disk check BEFORE the stop/load/play work: if the
         // media file vanished, recover to the missing-media UI instead of
         // a black-screen restart. Gated on a fresh media load only — the
         // Pause/Resume branch keeps working exactly as before, even after
@@ -779,7 +779,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     }
 
     /// <summary>
-    /// AA1: is the media file gone? Uses the AA3 wrapper
+    /// Is the media file gone? Uses the ISystemIOService wrapper
     /// FileExists; any failure status maps to Success==false which we
     /// treat as "not missing" so a transient IO hiccup never routes the
     /// loop into the missing-media recovery.
