@@ -84,7 +84,7 @@ internal static class AppBootstrapper
         services.AddSingleton<MiteZo.Services.IUpdateService>(sp =>
         {
             var log = sp.GetRequiredService<ILogger<UpdateService>>();
-            var repo = sp.GetRequiredService<ISystemIOService>();
+            var systemIOService = sp.GetRequiredService<ISystemIOService>();
             var appSettings = sp.GetRequiredService<MiteZo.Model.AppSettings>();
             var settings = sp.GetRequiredService<ISettingsService>();
             // The client lives as long as this singleton. Requests running past ten minutes are
@@ -95,13 +95,13 @@ internal static class AppBootstrapper
             };
             httpClient.DefaultRequestHeaders.Add("User-Agent", "MiteZo-Updater");
             var verifier = sp.GetRequiredService<MiteZo.Services.IInstallerSignatureVerifier>();
-            return new UpdateService(httpClient, repo, appSettings, settings, verifier, log);
+            return new UpdateService(httpClient, systemIOService, appSettings, settings, verifier, log);
         });
         services.AddSingleton<MiteZo.Services.IFeedbackService>(sp =>
         {
             var log = sp.GetRequiredService<ILogger<FeedbackService>>();
             var appSettings = sp.GetRequiredService<MiteZo.Model.AppSettings>();
-            var repo = sp.GetRequiredService<ISystemIOService>();
+            var systemIOService = sp.GetRequiredService<ISystemIOService>();
             // Relative request paths resolve against this base. The trailing slash keeps the last
             // segment: "feedback" becomes ".../api/feedback", but without the slash "api" would be
             // replaced.
@@ -113,7 +113,7 @@ internal static class AppBootstrapper
                     { "Accept", "application/json" }
                 }
             };
-            return new FeedbackService(httpClient, appSettings, repo, log);
+            return new FeedbackService(httpClient, appSettings, systemIOService, log);
         });
         services.AddSingleton<MainWindowVM>();
         services.AddSingleton<PresentationWindowVM>();

@@ -118,12 +118,12 @@ namespace MiteZo
                 Height = _settingsService.USettings.MediaControlWindowParameters.Height;
                 return;
             }
-            Screen? screenJustTheStart = Screen.PrimaryScreen;
-            if (screenJustTheStart != null)
+            Screen? primaryScreen = Screen.PrimaryScreen;
+            if (primaryScreen != null)
             {
                 // Center the window on the primary screen
-                int centeredLeft = screenJustTheStart.Bounds.X + (screenJustTheStart.Bounds.Width - defaultWidth) / 2;
-                int centeredTop = screenJustTheStart.Bounds.Y + (screenJustTheStart.Bounds.Height - defaultHeight) / 2;
+                int centeredLeft = primaryScreen.Bounds.X + (primaryScreen.Bounds.Width - defaultWidth) / 2;
+                int centeredTop = primaryScreen.Bounds.Y + (primaryScreen.Bounds.Height - defaultHeight) / 2;
 
                 Left = centeredLeft;
                 Top = centeredTop;
@@ -175,9 +175,9 @@ namespace MiteZo
             {
                 Application.Current.Shutdown();
             }
-            catch (Exception restartEx)
+            catch (Exception ex)
             {
-                _logger.LogError($"MainWindow: Shutdown failed: {restartEx.Message}");
+                _logger.LogError($"MainWindow: Shutdown failed: {ex.Message}");
             }
         }
 
@@ -725,8 +725,8 @@ namespace MiteZo
                 {
                     // Dropping new media from the file browser
                     var paths = (string[])e.Data.GetData(DataFormats.FileDrop);
-                    var dropIndex2 = GetDropIndex(e);
-                    await vm.Files.OpenFileFromArgsAsync(paths.ToList(), dropIndex2, true);
+                    var dropIndex = GetDropIndex(e);
+                    await vm.Files.OpenFileFromArgsAsync(paths.ToList(), dropIndex, true);
                 }
             }
             catch (Exception ex)
@@ -762,7 +762,6 @@ namespace MiteZo
 
         private void UpdateDropIndicator(DragEventArgs e, bool isExternal = false)
         {
-            var mousePos = e.GetPosition(PlaylistView);
             int dropIndex = GetDropIndex(e);
 
             double lineY = 0.0;
