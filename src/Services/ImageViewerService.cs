@@ -170,7 +170,7 @@ namespace MiteZo.Services
         public void PanWithKey(Key key)
         {
             // Panning is ignored until the image is zoomed in.
-            if(_currentScale<=1.0)
+            if(_currentScale<=MinZoom)
                 return;
 
             switch(key)
@@ -197,7 +197,7 @@ namespace MiteZo.Services
 
         public void Pan(Vector delta)
         {
-            if(_currentScale<=1.0)
+            if(_currentScale<=MinZoom)
                 return;
 
             double moveX = delta.X*PanFactor;

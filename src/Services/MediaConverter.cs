@@ -148,7 +148,7 @@ namespace MiteZo.Services
                         string displayFileName = _systemIOService.ExtractFilename(pptFilePath);
                         // This is the deck's file name without extension, used as the image
                         // prefix: "Deck.pptx" gives "Deck_Slide1.png".
-                        string destFolderPath = _systemIOService.ExtractFilenameWithoutExtension(pptFilePath);
+                        string fileNameNoExt = _systemIOService.ExtractFilenameWithoutExtension(pptFilePath);
 
                         for (int i = 0; i < totalSlides; i++)
                         {
@@ -156,7 +156,7 @@ namespace MiteZo.Services
                             // rendering finishes first.
                             ct.ThrowIfCancellationRequested();
 
-                            string outputFile = _systemIOService.CombinePaths(destinationFolder, $"{destFolderPath}_Slide{i + 1}.png");
+                            string outputFile = _systemIOService.CombinePaths(destinationFolder, $"{fileNameNoExt}_Slide{i + 1}.png");
                             // The path is added before the existence check, so cached slides are
                             // returned too and the list stays in slide order.
                             generatedFiles.Add(outputFile);
@@ -289,7 +289,7 @@ namespace MiteZo.Services
 
                     var placeholderPath = _systemIOService.CombinePaths(outputFolder, "conversion_error_placeholder.jpg");
 
-                    ResultWrapper<bool> pdfStream = await _systemIOService.FileStreamOperation(pdfFilePath, FileMode.Open, FileAccess.Read, async (fileStream) =>
+                    ResultWrapper<bool> pdfStreamResult = await _systemIOService.FileStreamOperation(pdfFilePath, FileMode.Open, FileAccess.Read, async (fileStream) =>
                     {
                         using PdfToImageConverter? imgConverter = new PdfToImageConverter();
                         try
@@ -383,16 +383,16 @@ namespace MiteZo.Services
                         }
                     });
 
-                    if (!pdfStream.Success)
+                    if (!pdfStreamResult.Success)
                     {
                         // A cancelled conversion is kept apart from a failed one.
-                        if (pdfStream.IsCancelled) throw new OperationCanceledException();
+                        if (pdfStreamResult.IsCancelled) throw new OperationCanceledException();
                         // Only a file that is in use gets the friendly message. Other failures
                         // pass on the service's own error text.
-                        if (pdfStream.IsFileInUse)
+                        if (pdfStreamResult.IsFileInUse)
                             throw new InvalidOperationException(FileOpenErrors.CouldNotOpenMessage(fileNameOnly, true));
 
-                        throw new Exception(pdfStream.ErrorMessage!);
+                        throw new Exception(pdfStreamResult.ErrorMessage!);
                     }
 
                     if (failedPages.Any())
@@ -437,7 +437,7 @@ namespace MiteZo.Services
                     var notesList = new List<string>();
                     ct.ThrowIfCancellationRequested();
 
-                    ResultWrapper<bool> fileStream = await _systemIOService.FileStreamOperation(pptxPath, FileMode.Open, FileAccess.Read, async (fs) =>
+                    ResultWrapper<bool> fileStreamResult = await _systemIOService.FileStreamOperation(pptxPath, FileMode.Open, FileAccess.Read, async (fs) =>
                     {
                         using var presentation = Syncfusion.Presentation.Presentation.Open(fs);
                         foreach (var slide in presentation.Slides)
@@ -457,11 +457,11 @@ namespace MiteZo.Services
                     });
 
 
-                    if (!fileStream.Success)
+                    if (!fileStreamResult.Success)
                     {
-                        if (fileStream.IsCancelled) throw new OperationCanceledException();
-                        _logger.LogError("Failed to read PowerPoint notes for {File}: {Error}", _systemIOService.ExtractFilename(pptxPath), fileStream.ErrorMessage);
-                        throw new InvalidOperationException("Presenter Notes from " + FileOpenErrors.CouldNotOpenMessage(_systemIOService.ExtractFilename(pptxPath), fileStream.IsFileInUse));
+                        if (fileStreamResult.IsCancelled) throw new OperationCanceledException();
+                        _logger.LogError("Failed to read PowerPoint notes for {File}: {Error}", _systemIOService.ExtractFilename(pptxPath), fileStreamResult.ErrorMessage);
+                        throw new InvalidOperationException("Presenter Notes from " + FileOpenErrors.CouldNotOpenMessage(_systemIOService.ExtractFilename(pptxPath), fileStreamResult.IsFileInUse));
                     }
 
                     return notesList;

@@ -95,7 +95,7 @@ namespace MiteZo.Services
                 ResultWrapper<MediaListFile> fileVersionResult;
                 // This string must match the version stamped in SaveMediaListAs, or newly saved
                 // files would go down the migration path.
-                if (string.Equals(fileVersion, "1.0.1"))
+                if (string.Equals(fileVersion, MediaListFile.ModelVersionNumber))
                 {
                     // Current version: read the full file shape
                     ResultWrapper<MediaListFile> currentResult = await _systemIOService.StreamReadAsync<MediaListFile>(mediaListFilePath, default);
@@ -192,7 +192,7 @@ namespace MiteZo.Services
         private async Task<ResultWrapper<MediaListFile>> MigrateToCurrentVersionAsync(string filePath, string fileVersion)
         {
             // Only 1.0.0 has a converter. Every other version, including null, returns Fail.
-            if (string.Equals(fileVersion, "1.0.0"))
+            if (string.Equals(fileVersion, MediaListFile.LegacyV100VersionNumber))
             {
                 ResultWrapper<MediaListFileV100> legacyResult = await _systemIOService.StreamReadAsync<MediaListFileV100>(filePath, default);
                 if (!legacyResult.Success || legacyResult.Data == null)
@@ -242,8 +242,7 @@ namespace MiteZo.Services
                     mediaList.MediaListFileAttributes.MediaNotesList.Add(mediaFile.Notes);
                 }
 
-                var writeResult = await _systemIOService.StreamWriteAsync(mediaList.MediaListFileAttributes, mediaList.MediaListFileAttributes.MediaListFilePath, default);
-                return writeResult;
+                return await _systemIOService.StreamWriteAsync(mediaList.MediaListFileAttributes, mediaList.MediaListFileAttributes.MediaListFilePath, default);
             }, string.Empty);
         }
 
@@ -269,7 +268,7 @@ namespace MiteZo.Services
 
             // The version is stamped so that a reopen takes the current-version branch in
             // OpenMediaList.
-            mediaList.MediaListFileAttributes.MediaListFileVersionNumber = "1.0.1";
+            mediaList.MediaListFileAttributes.MediaListFileVersionNumber = MediaListFile.ModelVersionNumber;
 
             return await SaveMediaList(mediaList);
         }

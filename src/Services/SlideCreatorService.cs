@@ -254,7 +254,7 @@ namespace MiteZo.Services
                         bitmapImage.Rotation = rotation;
                         bitmapImage.EndInit();
                         bitmapImage.Freeze();
-                        return (BitmapSource)bitmapImage;
+                        return bitmapImage;
                     }
                 }, ct);
             }, string.Empty);
