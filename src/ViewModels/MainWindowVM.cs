@@ -630,11 +630,10 @@ public partial class MainWindowVM : ObservableObject, IDisposable
     {
         // Enabled when the open/save state allows a new playlist AND there is something
         // to clear (non-empty list, a pending session, or a playlist name).
-        bool opOk = OpenPlaylistIsEnabled;
         // For example, an empty list with a clean session and no name gives false, so both New
         // Playlist flags turn off.
         bool hasContent = Playlist.CurrentList.MediaFileList.Count > 0 || _playlistSessionService.IsPlaylistDirty || !string.IsNullOrEmpty(Playlist.PlaylistName);
-        NewPlaylistIsEnabled = opOk && hasContent;
+        NewPlaylistIsEnabled = OpenPlaylistIsEnabled && hasContent;
         // This ignores OpenPlaylistIsEnabled, so while the menu is locked by a live show the menu
         // entry can stay enabled when the button is not.
         NewPlaylistMenuIsEnabled = hasContent;

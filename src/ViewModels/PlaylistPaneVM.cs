@@ -295,7 +295,7 @@ namespace MiteZo.ViewModels
                 // Invoke is synchronous, so previewLimitReached is final before the warning check
                 // below runs.
                 if (dispatcher != null && !dispatcher.CheckAccess())
-                    dispatcher.Invoke((Action)UpdateView);
+                    dispatcher.Invoke(UpdateView);
                 else
                     UpdateView();
             }
