@@ -266,9 +266,9 @@ public class MediaPlayerService : ObservableObject, IMediaPlayerService, IDispos
                         return;
                     // The volume is rounded and clamped to 0 through MaxVolumeSliderValue, so 79.6
                     // becomes 80. It is written only when the player reports a different value.
-                    var maxInt = (int)Math.Clamp(Math.Round(Volume), 0, _appSettings.MaxVolumeSliderValue);
-                    if (_mediaPlayer.Volume != maxInt)
-                        _mediaPlayer.Volume = maxInt;
+                    var targetVolume = (int)Math.Clamp(Math.Round(Volume), 0, _appSettings.MaxVolumeSliderValue);
+                    if (_mediaPlayer.Volume != targetVolume)
+                        _mediaPlayer.Volume = targetVolume;
                 }
             }
             catch (OperationCanceledException)

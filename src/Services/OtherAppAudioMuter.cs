@@ -240,8 +240,8 @@ namespace MiteZo.Services
             {
                 // Sessions that cannot be found right now stay in _pending and are retried by RetryPending.
                 List<(string DeviceId, string SessionIdentifier)> pending = UnmuteApps(items);
-                foreach (var lost in items.Except(pending))
-                    _logger.LogInformation("OtherAppAudioMuter: unmuted {App}.", AppName(lost.SessionIdentifier));
+                foreach (var unmuted in items.Except(pending))
+                    _logger.LogInformation("OtherAppAudioMuter: unmuted {App}.", AppName(unmuted.SessionIdentifier));
                 foreach (var item in pending)
                 {
                     _pending.Add(item);
@@ -394,8 +394,8 @@ namespace MiteZo.Services
             // "C:\App.exe|c:\app.exe%b{g}").
             string[] fields = line.Split('|', 2);
             if (fields.Length != 2 || fields[0].Length == 0 || fields[1].Length == 0) return null;
-            int pid = fields[1].LastIndexOf('|');
-            return (fields[0], pid > 0 ? fields[1].Substring(0, pid) : fields[1]);
+            int pidSeparator = fields[1].LastIndexOf('|');
+            return (fields[0], pidSeparator > 0 ? fields[1].Substring(0, pidSeparator) : fields[1]);
         }
 
         /// <summary>Rewrite the record: every (endpoint, session) this instance is responsible for,

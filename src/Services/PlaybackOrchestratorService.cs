@@ -17,7 +17,7 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 namespace MiteZo.Services;
 
 /// <summary>
-/// PM2-A. Owns the transactional playback cycle: play/pause branch order
+/// Owns the transactional playback cycle: play/pause branch order
 /// (incl. image-play generation/cancellation), stop tasks,
 /// the auto-advance + EndReached handler (with reentrancy guard + missing-media
 /// guard), override (stop -> clear -> play/pause), and show slide (incl.
@@ -27,15 +27,15 @@ namespace MiteZo.Services;
 /// SURFACES (LiveImage, StatusText, MenuItemsEnabled, ReattachPresentationPlayer)
 /// are mirrored by the ViewModel.
 /// Implements <see cref="IDisposable"/>; the ViewModel MUST call
-/// <see cref="Dispose"/> from its teardown (FR-024) so the media-player and
+/// <see cref="Dispose"/> from its teardown so the media-player and
 /// playlist-navigator subscriptions made here are released.
 /// </summary>
 public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestratorService, IDisposable
 {
-    // single definitive audio-only extension set. Playing an embedded
+    // Single definitive audio-only extension set. Playing an embedded
     // PowerPoint .wav/.mp3 is a composite op — it plays the tag-resolved
     // audio file but KEEPS the PowerPoint row's PlayerType/FilePath so the
-    // audio continues to the next PowerPoint (slide-row) entry (FR-025).
+    // audio continues to the next PowerPoint (slide-row) entry.
     private static readonly HashSet<string> AudioOnlyExtensions = MediaExtensions.Audio;
     private static readonly HashSet<string> VideoExtensions = MediaExtensions.Video;
     /// <summary>
@@ -67,7 +67,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     private bool _playPauseButtonShowsPauseIcon;
     private bool _playPauseButtonIsPausedVisual;
     private bool _videoPositionSliderEnabled;
-    private float? _pendingSeekPercent;           // resume-at-position (FR-032)
+    private float? _pendingSeekPercent;           // resume-at-position
     private BitmapSource? _liveImage;
     private string _currentMediaFilePath = string.Empty;
     private string _statusText = string.Empty;
@@ -131,7 +131,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     /// True while VLC is playing (or opening/buffering). Drives the
     /// Play/Pause button icon — shows the "currently playing" icon (<c>Pause</c>
     /// <b>icon</b>, i.e. Playing state) instead of the play icon so the user
-    /// sees media is playing (FR-006).
+    /// sees media is playing.
     /// </summary>
     public bool PlayPauseButtonShowsPauseIcon
     {
@@ -152,7 +152,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
 
     /// <summary>
     /// True while seeking is possible: media loaded into VLC.
-    /// Drives the position slider's disabled state (FR-009).
+    /// Drives the position slider's disabled state.
     /// </summary>
     public bool VideoPositionSliderEnabled
     {
@@ -330,7 +330,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
 
             // Anything else went wrong (corrupt file, unsupported codec):
             // generic status + a clear "this item won't play" dialog so the
-            // item can't fail silently. FR-005 fallback contract.
+            // item can't fail silently.
             await ShowOnUiAsync(() =>
             {
                 // The status line uses the service's filename extraction, while the dialog uses
@@ -379,7 +379,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     /// <inheritdoc />
     public async Task AdvanceAutoPlayAsync(bool fromLoop = false)
     {
-        // DFF-03: the auto-play loop task / EndReached pump and live callers may run
+        // The auto-play loop task / EndReached pump and live callers may run
         // off-thread. Re-dispatch the entire advance segment to the UI thread to
         // eliminate cross-thread CLR races on AutoAdvance/Play/MarkPlaying/
         // DoStopTasks. The re-dispatched call passes CheckAccess,
@@ -394,7 +394,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
             return;
         }
 
-        // FR-022 (FR-034): if this advance comes from the auto-play loop but
+        // If this advance comes from the auto-play loop but
         // auto-play has since been stopped, do nothing.
         if (fromLoop && !_autoPlayService.IsAutoPlaying) return;
 
@@ -456,7 +456,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     public void ReactivateVisualLayer(bool wasLive)
     {
         // Only re-present the playback layer when the presentation window has
-        // just become live again (#83).
+        // just become live again.
         if (wasLive || !_windowService.PresentationWindowIsLive) return;
         // With no media player the state defaults to NothingSpecial, so only the Image or
         // Background layer can be chosen.
@@ -576,14 +576,14 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
             {
                 VideoPositionSliderEnabled = true;
                 _windowService.ReattachPresentationPlayer();
-                // Wait for the video host to have a window handle (FR-001)
+                // Wait for the video host to have a window handle
                 // before calling Play().
                 await WaitForValidHwndAsync();
                 // Play is called even if the handle wait timed out. The wait only delays the call
                 // and never blocks it.
                 _mediaPlayerService.Play();
 
-                // Resume-at-position (FR-032): a remembered position is
+                // Resume-at-position: a remembered position is
                 // seeked once VLC reports Playing.
                 if (_pendingSeekPercent is float resumePercent)
                 {
@@ -628,7 +628,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     }
 
     /// <summary>
-    /// PM2-A image-play path: cancel the prior in-flight load (FR-023), stop
+    /// Image-play path: cancel the prior in-flight load, stop
     /// VLC unless an image is already live, then use the cached presentation
     /// image or — when neither the cache nor the on-disk artefact exists —
     /// create it, and load it. On success: MarkPlaying, ImageIsLive=true,
@@ -637,7 +637,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     /// </summary>
     private async Task PlayImageAsync(MediaFile item, Slide? activeSlide)
     {
-        // FR-023: cancel the prior image-play token, create a new one
+        // Cancel the prior image-play token, create a new one
         // whose ct is passed to every awaited helper below.
         var prior = _imagePlayCts;
         // The new source is stored before the prior one is cancelled, so anything that reads
@@ -649,7 +649,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
         prior?.Dispose();
         var ct = imagePlayCts.Token;
 
-        // An image shows no position — block VLC seek dragging (FR-009).
+        // An image shows no position — block VLC seek dragging.
         VideoPositionSliderEnabled = false;
 
         if (!ImageIsLive)
@@ -743,7 +743,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     }
 
     /// <summary>
-    /// Resume-at-position (FR-032): wait for VLC to report Playing (bounded),
+    /// Resume-at-position: wait for VLC to report Playing (bounded),
     /// then seek to the remembered percentage. Silently gives up on timeout —
     /// the file simply plays from the start.
     /// </summary>
@@ -953,7 +953,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
             // awaits — never update stale content.
             if (ct.IsCancellationRequested) return;
 
-            // FR-007: restore the presentation window BEFORE updating slide content.
+            // Restore the presentation window BEFORE updating slide content.
             if (!_windowService.PresentationWindowIsLive)
             {
                 _messenger.Send(new PresentationToggleRequest());
@@ -1062,8 +1062,7 @@ public class PlaybackOrchestratorService : ObservableObject, IPlaybackOrchestrat
     {
         var mediaPlayer = _mediaPlayerService.MediaPlayer;
         if (mediaPlayer == null) return IntPtr.Zero;
-        var hwnd = mediaPlayer.Hwnd;
-        return hwnd;
+        return mediaPlayer.Hwnd;
     }
 
     /// <summary>
