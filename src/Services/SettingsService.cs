@@ -426,19 +426,19 @@ public class SettingsService : ObservableObject, ISettingsService, IDisposable
 
 		// One label window per entry of ScreenArray. The windows' own array is walked below, as a
 		// display change during the delay can replace ScreenArray.
-		ScreenIdentifyWindow[] screen = new ScreenIdentifyWindow[ScreenArray.Length];
+		ScreenIdentifyWindow[] identifyWindows = new ScreenIdentifyWindow[ScreenArray.Length];
 
 		foreach (Screen s in ScreenArray)
 		{
-			screen[i] = new ScreenIdentifyWindow();
-			screen[i].SetDisplay(s.DeviceName, s.Bounds.X, s.Bounds.Y, s.Primary, s.Bounds.Width, s.Bounds.Height);
-			screen[i].Show();
+			identifyWindows[i] = new ScreenIdentifyWindow();
+			identifyWindows[i].SetDisplay(s.DeviceName, s.Bounds.X, s.Bounds.Y, s.Primary, s.Bounds.Width, s.Bounds.Height);
+			identifyWindows[i].Show();
 			i++;
 		}
 
 		//delay & close
 		await Task.Delay(3000);
-		foreach (ScreenIdentifyWindow window in screen)
+		foreach (ScreenIdentifyWindow window in identifyWindows)
 		{
 			window.Close();
 		}

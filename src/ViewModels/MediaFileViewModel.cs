@@ -47,7 +47,7 @@ namespace MiteZo.ViewModels
             _ => string.Empty,
         };
         public MiteZoMediaType MediaType => Model.MediaType;
-        public int MaxNotesLength => 40;
+        public int MaxNotesLength => MediaFile.MaxNotesLength;
 
         private string _notesAsTyped;
         private readonly System.Action _notesChanged;

@@ -38,10 +38,10 @@ namespace MiteZo.ViewModels
             CurrentState = UpdateState.UpdateAvailable;
             DownloadPercentage = 0;
         }
-        public UpdateWindowVM(IUpdateService updateService, IMessageBoxService message)
+        public UpdateWindowVM(IUpdateService updateService, IMessageBoxService messageBoxService)
         {
             _updateService = updateService;
-            _messageBoxService = message;
+            _messageBoxService = messageBoxService;
         }
 
         public async Task CheckUpdate()
